@@ -113,7 +113,7 @@ namespace Bots.TestBench.Device.Upgrade
         public int UpgradeFileCheck()
         {
             List<UpgradeFile> files = UpgradeSetting?.UpgradeFiles;
-            if (files == null || !files.Any(f => f.IsMain) || files.Any(f => string.IsNullOrEmpty(f.FilePath)))
+            if (files == null || !files.Any(f => f.IsMain) || files.Any(f => string.IsNullOrEmpty(f.Name)))
             {
                 return 3;
             }

@@ -67,9 +67,15 @@ namespace Bots.TestBench.Metro.Controls.Dialogs
     public static class DialogManager
     {
         /// <summary>
-        /// Shows a modal message over the window with an affirmative and a negative button.
+        /// Shows a modal message over the window with an affirmative and a negative button, once
+        /// the caller has returned to the dispatcher (a Closing handler, say).
         /// </summary>
         public static Task<MessageDialogResult> ShowMessageAsync(MetroWindow window, string title, string message, MessageDialogStyle style, MetroDialogSettings settings)
+        {
+            return window.Dispatcher.InvokeAsync(() => ShowMessage(window, title, message, settings)).Task;
+        }
+
+        private static MessageDialogResult ShowMessage(MetroWindow window, string title, string message, MetroDialogSettings settings)
         {
             StackPanel panel;
             Window dialog = CreateDialog(window, title, message, out panel);
@@ -85,7 +91,7 @@ namespace Bots.TestBench.Metro.Controls.Dialogs
             buttons.Children.Add(new Button { Content = settings.NegativeButtonText, IsCancel = true, MinWidth = 80, Margin = new Thickness(0, 12, 0, 0) });
             panel.Children.Add(buttons);
             dialog.ShowDialog();
-            return Task.FromResult(result);
+            return result;
         }
 
         /// <summary>
