@@ -138,16 +138,16 @@ namespace Bots.TestBench.Device.Upgrade
                     throw new InvalidOperationException("the package is not for module " + _deviceModule);
                 }
                 List<byte[]> contents = UpgradeSetting.UpgradeFiles.Select(f => File.ReadAllBytes(f.FilePath)).ToList();
-                int total = Math.Max(1, contents.Sum(c => (c.Length + BlockSize - 1) / BlockSize));
+                List<int> blocks = contents.Select(c => (c.Length + BlockSize - 1) / BlockSize).ToList();
+                int total = Math.Max(1, blocks.Sum());
                 int sent = 0;
                 lock (_portLock)
                 {
                     CommConfig.Open();
                     for (int i = 0; i < contents.Count; i++)
                     {
-                        int blocks = (contents[i].Length + BlockSize - 1) / BlockSize;
-                        CommConfig.Request("UPG " + Path.GetFileName(UpgradeSetting.UpgradeFiles[i].FilePath) + " " + _packageVersion + " " + blocks);
-                        for (int b = 0; b < blocks; b++)
+                        CommConfig.Request("UPG " + Path.GetFileName(UpgradeSetting.UpgradeFiles[i].FilePath) + " " + _packageVersion + " " + blocks[i]);
+                        for (int b = 0; b < blocks[i]; b++)
                         {
                             if (RequestStopUpgrade)
                             {
