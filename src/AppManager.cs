@@ -26,7 +26,7 @@ namespace Bots.Terminal.App
 {
     public class AppManager : SimpleViewModel
     {
-        private static readonly object obj = new object();
+        private static readonly object instanceLock = new object();
         private static volatile AppManager instance;
         private AppManager()
         {
@@ -42,7 +42,7 @@ namespace Bots.Terminal.App
             {
                 if (instance == null)
                 {
-                    lock (obj)
+                    lock (instanceLock)
                     {
                         if (instance == null)
                         {
@@ -186,12 +186,12 @@ namespace Bots.Terminal.App
             });
         }
 
-        int interLockedNumber = 0;
+        int scanRunning = 0;
         private void ScanModule()
         {
             // Only one scan may run at a time. A call made while another is in progress returns at
             // once, and the flag is reset in finally even when the scan throws.
-            if (Interlocked.Exchange(ref interLockedNumber, 1) == 1)
+            if (Interlocked.Exchange(ref scanRunning, 1) == 1)
             {
                 return;
             }
@@ -293,9 +293,9 @@ namespace Bots.Terminal.App
                     ModuleScanIndex++;
                     if (o.CommConfig is USBConfig)
                     {
-                        var tu = USBInstallHelper.CheckStateAsync((o.CommConfig as USBConfig).Vid, (o.CommConfig as USBConfig).Pid);
-                        Task.WaitAll(tu);
-                        if (!tu.Result)
+                        var checkStateTask = USBInstallHelper.CheckStateAsync((o.CommConfig as USBConfig).Vid, (o.CommConfig as USBConfig).Pid);
+                        Task.WaitAll(checkStateTask);
+                        if (!checkStateTask.Result)
                         {
                             Instance.Mgs = Application.Current.FindResource("StatusMessage_DeviceStart").ToString();
                             Task.WaitAll(USBInstallHelper.SetupAsync());
@@ -359,27 +359,27 @@ namespace Bots.Terminal.App
                                     }
                                     if (device.Open())
                                     {
-                                        UpgradeDevice gdu = device as UpgradeDevice;
-                                        if (gdu != null)
+                                        UpgradeDevice upgradeDevice = device as UpgradeDevice;
+                                        if (upgradeDevice != null)
                                         {
-                                            gdu.SetUpgradeInfo(new UpgradeInfo());
-                                            gdu.SetUpgradeSetting(module.Clone() as UpgradeSetting);
-                                            gdu.LoadUpgradeFile();
+                                            upgradeDevice.SetUpgradeInfo(new UpgradeInfo());
+                                            upgradeDevice.SetUpgradeSetting(module.Clone() as UpgradeSetting);
+                                            upgradeDevice.LoadUpgradeFile();
                                             // Only devices whose version matches and that report
                                             // an upgrade as possible are listed. All others are
                                             // closed and ignored. A listed device is also closed
                                             // after its info is read and reopened later for the
                                             // upgrade.
-                                            if (gdu.IsVersionMatching() && gdu.IsUpgradable())
+                                            if (upgradeDevice.IsVersionMatching() && upgradeDevice.IsUpgradable())
                                             {
                                                 o.IsUsed = true;
                                                 UpgradeModule upgradeModule = new UpgradeModule();
-                                                upgradeModule.UpgradeDevice = gdu;
+                                                upgradeModule.UpgradeDevice = upgradeDevice;
                                                 upgradeModule.ISelected = true;
                                                 this.AddUpgradeModules(upgradeModule);
-                                                gdu.GetUpgradeInfo();
-                                                gdu.RefreshUpdateVersion();
-                                                gdu.Close();
+                                                upgradeDevice.GetUpgradeInfo();
+                                                upgradeDevice.RefreshUpdateVersion();
+                                                upgradeDevice.Close();
                                             }
                                             else
                                             {
@@ -412,7 +412,7 @@ namespace Bots.Terminal.App
             }
             finally
             {
-                Interlocked.Exchange(ref interLockedNumber, 0);
+                Interlocked.Exchange(ref scanRunning, 0);
                 // Count and index both set to 1 so progress reads as complete once the scan ends.
                 ModuleScanCount = 1;
                 ModuleScanIndex = 1;
@@ -501,9 +501,9 @@ namespace Bots.Terminal.App
             List<UpgradeModule> upgradingList = UpgradeModules.Where((UpgradeModule m) => m.UpgradeDevice.IsUpgrading).ToList();
             // Waiting only happens when at least one upgrading device has one of these two setting
             // names. Otherwise the call returns true immediately and leaves all upgrades running.
-            var methodsCount = upgradingList.Where(o => o.UpgradeDevice.UpgradeSetting.Name == "ConST320EX" || o.UpgradeDevice.UpgradeSetting.Name == "ConST221_2").Count();
+            var modulesToStopCount = upgradingList.Where(o => o.UpgradeDevice.UpgradeSetting.Name == "ConST320EX" || o.UpgradeDevice.UpgradeSetting.Name == "ConST221_2").Count();
 
-            if (methodsCount <= 0)
+            if (modulesToStopCount <= 0)
             {
                 return true;
             }
