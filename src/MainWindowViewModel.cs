@@ -417,22 +417,21 @@ namespace Bots.Terminal.App
 
         private void OpenBatchUpgradeSetting()
         {
-            // The flag inverts its name here. IsUpgrading stays true when no module is upgrading.
-            // The config dialog opens only when the flag is still true.
+            // The config dialog opens only when no module is upgrading.
             DispatcherHelper.CheckBeginInvoke(() =>
             {
-                bool IsUpgrading = true;
+                bool NoneUpgrading = true;
 
                 foreach (var item in UpgradeModules)
                 {
                     if (item.UpgradeDevice.IsUpgrading == true)
                     {
-                        IsUpgrading = false;
+                        NoneUpgrading = false;
                         break;
                     }
                 }
 
-                if (IsUpgrading == false)
+                if (NoneUpgrading == false)
                 {
                     MessageBox.Show("当前有设备正在升级,请确保升级完成后进行统一配置!");
                 }
@@ -486,10 +485,10 @@ namespace Bots.Terminal.App
             // Only selected modules whose UpgradeInfo reports CanUpgrade are started. Each start
             // goes through AppManager with the visualizer so it can show dialogs. An empty
             // selection does nothing.
-            var updateModuls = UpgradeModules.Where(m => m.ISelected && m.UpgradeDevice.UpgradeInfo.CanUpgrade).ToList();
-            if (updateModuls != null && updateModuls.Count > 0)
+            var selectedModules = UpgradeModules.Where(m => m.ISelected && m.UpgradeDevice.UpgradeInfo.CanUpgrade).ToList();
+            if (selectedModules != null && selectedModules.Count > 0)
             {
-                foreach (var module in updateModuls)
+                foreach (var module in selectedModules)
                 {
                     AppManager.Instance.StartUpgrade(_uiVisualizer, module);
                 }
@@ -502,10 +501,10 @@ namespace Bots.Terminal.App
             // upgrading. The order in which modules stop is not defined.
             Task.Run(() =>
             {
-                var updateModuls = UpgradeModules.Where(m => m.ISelected).ToList();
-                if (updateModuls != null && updateModuls.Count > 0)
+                var selectedModules = UpgradeModules.Where(m => m.ISelected).ToList();
+                if (selectedModules != null && selectedModules.Count > 0)
                 {
-                    updateModuls.AsParallel().ForAll(m =>
+                    selectedModules.AsParallel().ForAll(m =>
                     {
                         AppManager.Instance.StopUpgrade(m);
                     });
@@ -698,8 +697,8 @@ namespace Bots.Terminal.App
                 // The handler is async void, so Cancel has to be set before the first await. After
                 // the await, the window has already read the event args.
                 e.Cancel = true;
-                bool reslut = await ConfirmClose();
-                if (reslut)
+                bool result = await ConfirmClose();
+                if (result)
                 {
                     // Set this before BindingWin.Close() so the closing event it raises goes down
                     // the else branch instead of cancelling again.
@@ -722,14 +721,14 @@ namespace Bots.Terminal.App
             if (BindingWin != null)
             {
                 MetroWindow win = this.BindingWin as MetroWindow;
-                var mySettings = new MetroDialogSettings()
+                var dialogSettings = new MetroDialogSettings()
                 {
                     AffirmativeButtonText = Application.Current.FindResource("Button_Confirm").ToString(),
                     NegativeButtonText = Application.Current.FindResource("Button_Cancel").ToString(),
                     ColorScheme = MetroDialogColorScheme.Theme,
                     AnimateHide = true,
                 };
-                MessageDialogResult result = await DialogManager.ShowMessageAsync(win, Application.Current.FindResource("MessageTitel_Closing").ToString(), Application.Current.FindResource("MessageContent_Closing").ToString(), MessageDialogStyle.AffirmativeAndNegative, mySettings);
+                MessageDialogResult result = await DialogManager.ShowMessageAsync(win, Application.Current.FindResource("MessageTitel_Closing").ToString(), Application.Current.FindResource("MessageContent_Closing").ToString(), MessageDialogStyle.AffirmativeAndNegative, dialogSettings);
                 if (result == MessageDialogResult.Affirmative)
                 {
                     var controller = await DialogManager.ShowProgressAsync(win, Application.Current.FindResource("MessageTitel_Closing").ToString(), Application.Current.FindResource("MessageContent_StopUpgrading").ToString(), false);
