@@ -11,6 +11,7 @@ using Bots.TestBench.MVVM.Windows.Mvvm;
 using Bots.TestBench.Util;
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.ComponentModel.Composition;
 using System.Configuration;
@@ -140,7 +141,7 @@ namespace Bots.Terminal.App
         /// The same collection as AppManager.Instance.UpgradeModules, not a copy. The scan and the
         /// commands here all act on this shared list.
         /// </summary>
-        public System.Collections.ObjectModel.ObservableCollection<UpgradeModule>  UpgradeModules => AppManager.Instance.UpgradeModules;
+        public ObservableCollection<UpgradeModule> UpgradeModules => AppManager.Instance.UpgradeModules;
 
         #region Culture
 
@@ -215,13 +216,13 @@ namespace Bots.Terminal.App
         private void ModuleSetting()
         {
             ModuleSettingViewModel vm = new ModuleSettingViewModel();
-            bool? result = this._uiVisualizer.ShowDialog("Bots.Terminal_ModuleSetting", vm);
+            this._uiVisualizer.ShowDialog("Bots.Terminal_ModuleSetting", vm);
         }
 
         private void CommunicationSetting()
         {
             CommunicationSettingViewModel vm = new CommunicationSettingViewModel();
-            bool? result = this._uiVisualizer.ShowDialog("Bots.Terminal_CommunicationSetting", vm);
+            this._uiVisualizer.ShowDialog("Bots.Terminal_CommunicationSetting", vm);
         }
 
         /// <summary>
@@ -272,7 +273,7 @@ namespace Bots.Terminal.App
                 // The new instance is started before this one shuts down. Running upgrades have
                 // already been stopped above, so the new process starts with no upgrade in
                 // progress.
-                System.Diagnostics.Process.Start(System.Windows.Application.ResourceAssembly.Location);
+                Process.Start(Application.ResourceAssembly.Location);
                 Application.Current.Shutdown();
             }
         }
@@ -320,7 +321,7 @@ namespace Bots.Terminal.App
                 });
                 await controller.CloseAsync();
 
-                System.Diagnostics.Process.Start(System.Windows.Application.ResourceAssembly.Location);
+                Process.Start(Application.ResourceAssembly.Location);
                 Application.Current.Shutdown();
             }
         }
@@ -337,7 +338,7 @@ namespace Bots.Terminal.App
         private void About()
         {
             AboutViewModel vm = new AboutViewModel();
-            bool? result = this._uiVisualizer.ShowDialog("Bots.Terminal_About", vm);
+            this._uiVisualizer.ShowDialog("Bots.Terminal_About", vm);
         }
 
         /// <summary>
@@ -448,7 +449,7 @@ namespace Bots.Terminal.App
                     vm.UpgradConfig = vm.UpgradeSettings.FirstOrDefault(o => o.Name.ToUpper() == "CONST602");
                     vm.MainUpgradeFile = vm.UpgradConfig.UpgradeFiles.FirstOrDefault(o => o.IsMain == true);
 
-                    bool? result = this._uiVisualizer.ShowDialog("Bots.Terminal_ModuleUpgradeConfigAll", vm);
+                    this._uiVisualizer.ShowDialog("Bots.Terminal_ModuleUpgradeConfigAll", vm);
                 }
             });
             
